@@ -2,9 +2,9 @@
  * Stand-in for FlowCore.dll, the native Windows scanner, which is not available here. It scans
  * nothing: Scan(module, root, callback) reads the records a real scan would report from the plain
  * text file <root>/flowcore-<module>.txt, one record a line as level<TAB>name<TAB>detail in UTF-8,
- * with "\n" in the detail standing for a line break, and hands each to the callback as UTF-16
- * strings until the callback returns 0. A missing file reports nothing. Built with gcc into
- * FlowCore.dll.so, which .NET on Linux loads for DllImport("FlowCore.dll").
+ * with "\n" in the detail standing for a line break and "\\" for a backslash, and hands each to
+ * the callback as UTF-16 strings until the callback returns 0. A missing file reports nothing.
+ * Built with gcc into FlowCore.dll.so, which .NET on Linux loads for DllImport("FlowCore.dll").
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -31,7 +31,7 @@ static char *Narrow(const char16_t *text)
     return out;
 }
 
-/* UTF-8 to UTF-16; with escapes set, the two characters \n become a line break. */
+/* UTF-8 to UTF-16; with escapes set, \n becomes a line break and \\ one backslash. */
 static char16_t *Widen(const char *text, int escapes)
 {
     char16_t *out = malloc((strlen(text) + 1) * sizeof(char16_t)), *at = out;
@@ -41,7 +41,7 @@ static char16_t *Widen(const char *text, int escapes)
         int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
         if (more) c &= 0x3F >> more;
         while (more-- > 0 && (*p & 0xC0) == 0x80) c = c << 6 | (*p++ & 0x3F);
-        if (escapes && c == '\\' && *p == 'n') { c = '\n'; p++; }
+        if (escapes && c == '\\' && (*p == 'n' || *p == '\\')) c = *p++ == 'n' ? '\n' : '\\';
         if (c >= 0x10000) { c -= 0x10000; *at++ = (char16_t)(0xD800 | c >> 10); c = 0xDC00 | (c & 0x3FF); }
         *at++ = (char16_t)c;
     }
