@@ -235,6 +235,8 @@ public sealed class MonitorViewModel : INotifyPropertyChanged, IDisposable
     /// </summary>
     static async Task<List<AppTrafficRow>> ReadAppTraffic()
     {
+        // Without Windows the profile API cannot start, and the failure shows as the traffic status.
+        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("учёт по приложениям есть только в Windows");
         var rows = new List<AppTrafficRow>();
         var states = new NetworkUsageStates { Roaming = TriStates.DoNotCare, Shared = TriStates.DoNotCare };
         var now = DateTimeOffset.Now;
