@@ -7,14 +7,10 @@
  * path that still exists. The two traffic records are plain table rows, and the per-application
  * one formats its byte counts through MonitorViewModel.FormatBytes.
  */
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Threading;
 
-namespace FlowMonitor
-{
+namespace FlowMonitor;
+
 internal static class BrowserOrigins
 {
     // Browser records that name a listed domain are marked suspicious; each local file they
@@ -141,5 +137,4 @@ public sealed record AppTrafficRow(
     public string Sent => MonitorViewModel.FormatBytes(SentBytes);
     public double TotalBytes => ReceivedBytes + SentBytes;
     public string Total => MonitorViewModel.FormatBytes(TotalBytes);
-}
 }
