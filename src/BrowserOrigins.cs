@@ -22,23 +22,22 @@ internal static class BrowserOrigins
     {
         // With no separator the detail is returned unchanged; otherwise everything before the
         // first separator is kept verbatim.
-        var sources = detail.IndexOf(Separator, StringComparison.Ordinal);
-        if (sources < 0) return detail;
+        var sourcesStart = detail.IndexOf(Separator, StringComparison.Ordinal);
+        if (sourcesStart < 0) return detail;
 
-        var reduced = new HashSet<string>(
-            StringComparer.OrdinalIgnoreCase);
-        foreach (var zone in detail[(sources + Separator.Length)..].Split(Separator))
+        var origins = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var source in detail[(sourcesStart + Separator.Length)..].Split(Separator))
         {
-            foreach (var candidate in zone.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            foreach (var candidate in source.Split(' ', StringSplitOptions.RemoveEmptyEntries))
             {
                 if (!Uri.TryCreate(candidate, UriKind.Absolute, out var uri)) continue;
                 if (uri.Scheme is not ("http" or "https")) continue;
-                try { reduced.Add(uri.Scheme + "://" + uri.IdnHost); }
+                try { origins.Add(uri.Scheme + "://" + uri.IdnHost); }
                 catch (UriFormatException) { }
             }
         }
         // If no origin survives, the separator is dropped as well.
-        return detail[..sources] + (reduced.Count == 0 ? "" : Separator + string.Join(" ", reduced));
+        return detail[..sourcesStart] + (origins.Count == 0 ? "" : Separator + string.Join(" ", origins));
     }
 
     internal static void Mark(List<Finding> rows, CancellationToken token)
@@ -51,8 +50,7 @@ internal static class BrowserOrigins
             var record = rows[i];
             // Error rows are skipped, so they are neither upgraded nor matched to files.
             if (!record.IsBrowser || record.Level == Level.Error) continue;
-            var domains = RustIndicators.ListedSites(record).Distinct(
-                StringComparer.OrdinalIgnoreCase).ToArray();
+            var domains = RustIndicators.ListedSites(record).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
             if (domains.Length == 0) continue;
             // Only Info rows are upgraded; rows that are already suspicious keep their text but
             // still take part in file matching.
@@ -64,30 +62,28 @@ internal static class BrowserOrigins
                 };
             // Download records use their name as the path, and download-trace rows use the detail
             // before the first separator. Other browser rows have no file.
-            var id = record.Detail.StartsWith("Загрузка UTC", StringComparison.Ordinal)
+            var location = record.Detail.StartsWith("Загрузка UTC", StringComparison.Ordinal)
                 ? record.Name
                 : record.Source == "Следы загрузок"
                     ? record.Detail.Split(Separator, 2)[0]
                     : null;
-            if (id == null) continue;
-            var path = LocalPath(id);
+            if (location == null) continue;
+            var path = LocalPath(location);
             if (path == null) continue;
             // The dictionary ignores case when comparing paths, so several records pointing at one
             // file merge their domains into a single row.
-            if (!matches.TryGetValue(path, out var exact))
-                matches[path] = exact = new(StringComparer.OrdinalIgnoreCase);
-            exact.UnionWith(domains);
+            if (!matches.TryGetValue(path, out var pathDomains))
+                matches[path] = pathDomains = new(StringComparer.OrdinalIgnoreCase);
+            pathDomains.UnionWith(domains);
         }
         foreach (var (path, domains) in matches)
         {
             token.ThrowIfCancellationRequested();
             if (!File.Exists(path)) continue;
-            var hosts = string.Join(" ", domains.Select(
-                host => "https://" + host));
+            var hosts = string.Join(" ", domains.Select(host => "https://" + host));
             // Domains are always written with an https prefix, whatever scheme the record used.
             rows.Add(new(Level.Suspicious, FileSource, Path.GetFileName(path),
-                $"{path} · " + "Совпадение по пути · Домены из базы: " + hosts +
-                " · Содержимое не подтверждено") { IsBrowser = true });
+                $"{path} · Совпадение по пути · Домены из базы: {hosts} · Содержимое не подтверждено") { IsBrowser = true });
         }
     }
 
