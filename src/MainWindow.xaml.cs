@@ -59,12 +59,12 @@ public partial class MainWindow : Window
         // animation, so hiding a section does not replay the effect.
         if (sender is not FrameworkElement element || !element.IsVisible || !SystemParameters.ClientAreaAnimation) return;
         var ease = new CubicEase { EasingMode = EasingMode.EaseOut };
-        element.BeginAnimation(OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)) { EasingFunction = ease });
+        element.BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)) { EasingFunction = ease });
         // A new transform replaces any earlier RenderTransform, so the section slides up 7 px
         // while fading from 0 to 1 over 180 ms.
         var transform = new TranslateTransform();
         element.RenderTransform = transform;
-        transform.BeginAnimation(TranslateTransform.YProperty, new System.Windows.Media.Animation.DoubleAnimation(7, 0, TimeSpan.FromMilliseconds(180)) { EasingFunction = ease });
+        transform.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(7, 0, TimeSpan.FromMilliseconds(180)) { EasingFunction = ease });
     }
 
     private void AnimateHover(object sender, MouseEventArgs e)
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
         // Buttons whose template has no Border named "Hover" are ignored; the overlay animates
         // from its current opacity to .09 on enter and to 0 on leave.
         if (!SystemParameters.ClientAreaAnimation || sender is not Button button || button.Template.FindName("Hover", button) is not Border hover) return;
-        hover.BeginAnimation(OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(button.IsMouseOver ? .09 : 0, TimeSpan.FromMilliseconds(140)));
+        hover.BeginAnimation(OpacityProperty, new DoubleAnimation(button.IsMouseOver ? .09 : 0, TimeSpan.FromMilliseconds(140)));
     }
 
     private void ConnectHoverAnimations(DependencyObject parent)
