@@ -142,12 +142,12 @@ internal static class RustSessions
             // if it is a stop for the same image, otherwise the PID was reused and the end stays
             // unknown.
             if (open.Remove(launch.Pid, out var first))
-                AddWindows(first, !launch.Start && first.Image.Equals(launch.Image, StringComparison.OrdinalIgnoreCase) ? launch.Time : null);
+                AddWindowsSession(first, !launch.Start && first.Image.Equals(launch.Image, StringComparison.OrdinalIgnoreCase) ? launch.Time : null);
             if (launch.Start && IsRust(launch.Image)) open[launch.Pid] = launch;
         }
-        foreach (var first in open.Values) AddWindows(first, null);
+        foreach (var first in open.Values) AddWindowsSession(first, null);
 
-        void AddWindows(Launch launch, DateTime? end)
+        void AddWindowsSession(Launch launch, DateTime? end)
         {
             // A Steam session covers a start from 5 seconds before it until its end, or one minute
             // after it if it has no end.
